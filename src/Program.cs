@@ -108,7 +108,7 @@ internal static class Program
         // The setup file ends with [zip payload][marker][8-byte payload length]. The length is
         // read in the machine's byte order by BitConverter. The stream is closed when this method
         // returns, so the payload is copied out to a separate temp file.
-        using var fs = new FileStream(Environment.ProcessPath ?? throw new InvalidOperationException("Kurulum EXE yolu bulunamadı."), FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var fs = new FileStream(Application.ExecutablePath ?? throw new InvalidOperationException("Kurulum EXE yolu bulunamadı."), FileMode.Open, FileAccess.Read, FileShare.Read);
         if (fs.Length < Marker.Length + 8)
             throw new InvalidDataException("Kurulum paketi bozuk.");
 
