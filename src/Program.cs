@@ -62,7 +62,7 @@ internal static class Program
         if (string.IsNullOrWhiteSpace(destination) || destination.Length < 4 || string.Equals(root, destination, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Geçersiz kurulum klasörü.");
 
-        var tempExtract = Path.Combine(Path.GetTempPath(), ".iPhoneVideoFixer-install-" + Guid.NewGuid().ToString("N"));
+        var tempExtract = Path.Combine(Path.GetDirectoryName(destination)!, ".iPhoneVideoFixer-install-" + Guid.NewGuid().ToString("N"));
         try
         {
             Directory.CreateDirectory(tempExtract);
@@ -89,8 +89,6 @@ internal static class Program
                 Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                 if (Directory.Exists(destination))
                     Directory.Move(destination, destination + ".old-" + Guid.NewGuid().ToString("N"));
-                // Directory.Move fails if the temp folder and the destination are on different
-                // volumes.
                 Directory.Move(tempExtract, destination);
                 CreateShortcuts(destination);
             }

@@ -145,4 +145,21 @@ public sealed class SetupTests : IDisposable
     [Fact]
     public void TheRootFolderIsRefused() =>
         Assert.Equal((1, true), Run(SetupFile(Zip(App())), "--install-dir", "/", "--no-launch"));
+
+    [Fact]
+    public void InstallsOntoAnotherFilesystem()
+    {
+        var shm = Path.Combine("/dev/shm", "ivf-test-" + Guid.NewGuid().ToString("N"));
+        var app = Path.Combine(shm, "app");
+        try
+        {
+            Assert.Equal((0, false), Run(SetupFile(Zip(App())), "--install-dir", app, "--no-launch"));
+            AssertInstalled(app);
+            Assert.Equal(new[] { app }, Directory.GetDirectories(shm));
+        }
+        finally
+        {
+            if (Directory.Exists(shm)) Directory.Delete(shm, recursive: true);
+        }
+    }
 }
