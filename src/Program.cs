@@ -87,9 +87,11 @@ internal static class Program
                     throw new InvalidDataException("Kurulum paketi eksik veya bozuk.");
 
                 Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                var previous = destination + ".old-" + Guid.NewGuid().ToString("N");
                 if (Directory.Exists(destination))
-                    Directory.Move(destination, destination + ".old-" + Guid.NewGuid().ToString("N"));
+                    Directory.Move(destination, previous);
                 Directory.Move(tempExtract, destination);
+                if (Directory.Exists(previous)) Directory.Delete(previous, recursive: true);
                 CreateShortcuts(destination);
             }
         }

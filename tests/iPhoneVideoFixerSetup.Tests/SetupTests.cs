@@ -79,14 +79,14 @@ public sealed class SetupTests : IDisposable
     }
 
     [Fact]
-    public void InstallsThePayloadAndKeepsTheFormerInstallAside()
+    public void InstallsThePayloadAndReplacesTheFormerInstall()
     {
         var setup = SetupFile(Zip(App()));
         Assert.Equal((0, false), Run(setup, "--install-dir", Dir, "--no-launch"));
         AssertInstalled(Dir);
         Assert.Equal((0, false), Run(setup, "--install-dir", Dir, "--no-launch"));
         AssertInstalled(Dir);
-        AssertInstalled(Assert.Single(Directory.GetDirectories(root, "app.old-*")));
+        Assert.Equal(new[] { Dir }, Directory.GetDirectories(root, "app*"));
     }
 
     [Fact]
@@ -105,7 +105,7 @@ public sealed class SetupTests : IDisposable
         Assert.Equal((0, false), Run(SetupFile(Zip(App())), "--install-dir", Dir, "--no-launch"));
         Assert.Equal((1, true), Run(SetupFile(Zip(App().Where(e => e.Key != "tools/ffprobe.exe"))), "--install-dir", Dir, "--no-launch"));
         AssertInstalled(Dir);
-        Assert.Equal(new[] { Dir }, Directory.GetDirectories(root));
+        Assert.Equal(new[] { Dir }, Directory.GetDirectories(root, "app*"));
     }
 
     [Theory]
