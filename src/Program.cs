@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Dynamic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
